@@ -1344,9 +1344,9 @@ public partial class MainWindow : Window
         // max spread, for example "12.5 ms (11–14 ms, 6/7 lines)".
         if (r.n > 0)
         {
-            st.LastLatencyMs = r.median;
-            TxtLatency.Text = "Độ trễ thực tế: " + r.median.ToString("0.0") + " ms (" +
-                              r.min.ToString("0") + "–" + r.max.ToString("0") + " ms, " + r.n + "/7 lần)";
+            st.LastLatencyMs = r.medianMs;
+            TxtLatency.Text = "Độ trễ thực tế: " + r.medianMs.ToString("0.0") + " ms (" +
+                              r.minMs.ToString("0") + "–" + r.maxMs.ToString("0") + " ms, " + r.n + "/7 lần)";
             // Nhật ký hiệu năng: ghi kết quả mỗi lần đo để xem xu hướng theo thời gian
             try
             {
@@ -1355,12 +1355,12 @@ public partial class MainWindow : Window
                 // not affect the result shown.
                 File.AppendAllText(Path.Combine(Store.Dir, "bao-cao-do-tre.txt"),
                     DateTime.Now.ToString("dd/MM/yyyy HH:mm") + " | " + eng.CaptureName + " → " + eng.RenderName +
-                    " | buffer " + eng.BufferSamples + " | trung vị " + r.median.ToString("0.0") +
-                    " ms, " + r.min.ToString("0.0") + "–" + r.max.ToString("0.0") + " ms (" + r.n + "/7)" + Environment.NewLine);
+                    " | buffer " + eng.BufferSamples + " | trung vị " + r.medianMs.ToString("0.0") +
+                    " ms, " + r.minMs.ToString("0.0") + "–" + r.maxMs.ToString("0.0") + " ms (" + r.n + "/7)" + Environment.NewLine);
             }
             catch { /* ignore */ }
         }
-        else TxtLatency.Text = r.info;
+        else TxtLatency.Text = r.notes;
         UpdateDevInfo();
         // SaveAll persists LastLatencyMs, so the device panel can show it after a restart.
         SaveAll();

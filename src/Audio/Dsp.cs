@@ -35,7 +35,7 @@ public sealed class Biquad
     /// <summary>
     /// The constructor designs the filter at 48 kHz; other sample rates need Set with the real fs.
     /// </summary>
-    public Biquad(Kieu k, double f, double q, double gainDb) { Loai = k; Set(f, q, gainDb, 48000); }
+    public Biquad(Kieu k, double f, double q, double gainDb = 0) { Loai = k; Set(f, q, gainDb, 48000); }
 
     public void Set(double f, double q, double gainDb, double fs)
     {

@@ -236,3 +236,13 @@ public sealed class VoiceAnalyzer
         return v;
     }
 }
+
+/// <summary>Kết quả Analyze: mức (dBFS), dải tần so với dải trung (dB), cao độ (Hz). Ok = false thì Error nói lý do.</summary>
+public sealed class VoiceAnalysis
+{
+    public double Seconds, NoiseDb, VoicedPct, PeakDb, VoiceDb, QuietVoiceDb;
+    public double LowRel, LowMidRel, PresRel, AirRel, SibRel, F0;
+    public int ClipCount;
+    public bool Ok;
+    public string Error = "", VoiceType = "";
+}

@@ -197,7 +197,7 @@ public static class Presets
         => (BuiltIn.FirstOrDefault(x => x.Name == name) ?? BuiltIn[0]).P;
 
     // Các mức vang theo yêu cầu
-    public static readonly (string Name, float L, float T, float R, float F, float P, float D, float echoL)[] Vang = new[]
+    public static readonly (string Name, float Echo, float EchoMs, float EchoFb, float Rev, float RevTime, float RevPre, float Damp)[] Vang = new[]
     {
         ("Vang ít",    0.12f, 200f, .2f,  .15f, 1.2f, 15f, .55f),
         ("Vang vừa",   0.28f, 230f, .35f, .3f,  1.8f, 25f, .45f),
