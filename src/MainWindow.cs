@@ -1455,6 +1455,10 @@ public partial class MainWindow : Window
             e.Cancel = true;
             OpenExternal(e.Uri);
         };
+        // A view created while a file plays (the TV window) gets MediaHost too, so Resume can load it.
+        if (current?.Kind == "file")
+            c.SetVirtualHostNameToFolderMapping(MediaHost, Path.GetDirectoryName(current.Id)!,
+                CoreWebView2HostResourceAccessKind.Allow);
         c.Navigate("https://" + Host + "/player.html");
     }
 
