@@ -149,6 +149,8 @@ namespace VietKaraokePro.Audio
         public readonly AntiFeedback Afb;
         public readonly VoiceColor Color;
         public readonly PitchCorrector Pitch;
+        // bản thu có envelope giới hạn riêng, cùng trần với Lim
+        private readonly Limiter limRec;
 
         // preFilter (cứng)
         private readonly Biquad hpf1, hpf2, bass, mid, treble, hum50, hum100;
@@ -190,6 +192,7 @@ namespace VietKaraokePro.Audio
             Echo = new Echo(fs);
             Rev = new Reverb(fs);
             Lim = new Limiter(fs);
+            limRec = new Limiter(fs);
             Afb = new AntiFeedback(fs);
             Color = new VoiceColor(fs);
             Pitch = new PitchCorrector(fs);
@@ -289,7 +292,7 @@ namespace VietKaraokePro.Audio
             // LimiterOn false the ceiling starts from −0.1 and is then capped the same way.
             if (pr.OutputKind == 0 || pr.OutputKind == 1) tranc = Math.Min(tranc, -3f);
             else if (pr.OutputKind == 2) tranc = Math.Min(tranc, -2f);
-            Lim.TranDb = tranc;
+            Lim.TranDb = limRec.TranDb = tranc;
             // anti-feedback: không áp trên Tai nghe (OutputKind 0)
             Afb.Bat = pr.AntiFeedback && pr.OutputKind != 0;
             // A target of 0 removes the dry path, leaving only the echo and reverb returns in the
@@ -306,8 +309,8 @@ namespace VietKaraokePro.Audio
             sMute.T = pr.MuteAll ? 0f : 1f;
         }
 
-        // ───────── xử lý một mẫu mono → stereo ─────────
-        public void Process(float x, out float l, out float r)
+        // ───────── xử lý một mẫu mono → stereo (l, r ra loa; recL, recR cho bản thu) ─────────
+        public void Process(float x, out float l, out float r, out float recL, out float recR)
         {
             float gIn = sIn.Next();
             float v = x * gIn;
@@ -345,6 +348,9 @@ namespace VietKaraokePro.Audio
             float dry = v * sDry.Next();
             float outL = dry + We * ge + rL * gr;
             float outR = dry + We * ge + rR * gr;
+            // bản thu luôn giữ nhánh khô đủ mức, kể cả khi tránh trùng giọng
+            recL = v + We * ge + rL * gr;
+            recR = v + We * ge + rR * gr;
 
             // PeakVocal is taken after mic volume and before the effects are added.
             float a2 = Math.Abs(v); if (a2 > PeakVocal) PeakVocal = a2;
@@ -354,8 +360,9 @@ namespace VietKaraokePro.Audio
             // Master, the startup ramp and MuteAll multiply into one gain; RestartRamp sets
             // startRamp to 0, which repeats the 3 s fade-in.
             float gm = sMaster.Next() * startRamp * sMute.Next();
-            outL *= gm * sBalL.Next();
-            outR *= gm * sBalR.Next();
+            float bL = gm * sBalL.Next(), bR = gm * sBalR.Next();
+            outL *= bL; outR *= bR;
+            recL *= bL; recR *= bR;
 
             // soft limiter (gain đơn cho cả hai kênh để giữ ảnh giữa-trái-phải)
             float peak = Math.Max(Math.Abs(outL), Math.Abs(outR));
@@ -371,6 +378,9 @@ namespace VietKaraokePro.Audio
 
             l = Limiter.Clip(outL, tran);
             r = Limiter.Clip(outR, tran);
+            float gRec = limRec.Gain(Math.Max(Math.Abs(recL), Math.Abs(recR)));
+            recL = Limiter.Clip(recL * gRec, tran);
+            recR = Limiter.Clip(recR * gRec, tran);
 
             float mx = Math.Max(Math.Abs(l), Math.Abs(r));
             if (mx > PeakOut) PeakOut = mx;

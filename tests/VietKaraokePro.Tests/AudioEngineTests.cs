@@ -136,16 +136,17 @@ public class AudioEngineTests
         Assert.True(pk > 0.05f);
     }
 
-    [Fact]
-    public void RecordingWritesTheProcessedSoundToWav()
+    /// <summary>Thu 1 s giọng hát sau khi ramp lên hết; trả mẫu WAV và các khối ra trong lúc thu.</summary>
+    static (float[] wav, float[] output) Record(VocalParams p)
     {
-        using var e = Engine(Params());
+        using var e = Engine(p);
         long t = 0;
         Run(e, 3.5, 220, 0.2f, ref t);
         var dir = Path.Combine(Path.GetTempPath(), "vkp-thu-" + Guid.NewGuid().ToString("N"));
         var path = e.StartRecording(dir);
         Assert.True(e.IsRecording);
-        Run(e, 1, 220, 0.2f, ref t);
+        var output = new List<float>();
+        for (int b = 0; b < 100; b++) output.AddRange(Step(e, Tone(N, 220, 0.2f, ref t)));
         Assert.Equal(path, e.StopRecording());
         Assert.False(e.IsRecording);
         Assert.EndsWith(".wav", path);
@@ -155,8 +156,30 @@ public class AudioEngineTests
         Assert.Equal(2, rd.WaveFormat.Channels);
         var s = new float[2 * Rate];
         Assert.Equal(s.Length, rd.ToSampleProvider().Read(s.AsSpan()));
-        Assert.True(Peak(s) > 0.05f);
         Directory.Delete(dir, true);
+        return (s, output.ToArray());
+    }
+
+    [Fact]
+    public void RecordingKeepsTheDirectVoiceEvenWhenTheOutputAvoidsIt()
+    {
+        var p = Params();                                              // tránh trùng giọng tắt
+        var (wavOff, outOff) = Record(p);
+        Assert.True(Peak(wavOff) > 0.05f);
+        Assert.Equal(Peak(outOff), Peak(wavOff), 3);                   // bản thu = đầu ra
+
+        p.AvoidDoubleVoice = true;                                     // mặc định
+        var (wav, output) = Record(p);
+        Assert.Equal(Peak(outOff), Peak(wav), 2);
+        Assert.True(Peak(output) < 0.5f * Peak(wav));                  // loa chỉ còn echo/reverb
+
+        // "Thu âm" như MainWindow.ApplyPreset: không echo/reverb, giữ tránh trùng giọng
+        var q = Presets.Get("Thu âm").Clone();
+        q.MicGainDb = p.MicGainDb; q.Master = p.Master; q.OutputKind = p.OutputKind;
+        q.AvoidDoubleVoice = p.AvoidDoubleVoice;
+        (wav, output) = Record(q);
+        Assert.True(Peak(wav) > 0.05f);
+        Assert.True(Peak(output) < 1e-3f);                             // loa không phát giọng khô
     }
 
     /// <summary>Đo độ trễ trong khi bài kiểm tra đưa đầu ra trở lại micro sau delayMs (âm: không đưa lại).</summary>
