@@ -80,11 +80,11 @@ public sealed class DriftResampler
         for (int i = 0; i < n; i++)
         {
             // Interpolation needs samples rdInt-1 through rdInt+2, so output stops while fewer
-            // samples are available.
+            // samples are available; running dry anywhere in the block counts once and re-primes.
             if (rdInt + 3 >= w0)
             {
                 dst[i] = 0;
-                if (i == 0) { Underruns++; primed = false; }
+                if (primed) { Underruns++; primed = false; }
                 continue;
             }
             float pm1 = buf[(rdInt - 1) & Mask], p0 = buf[rdInt & Mask], p1 = buf[(rdInt + 1) & Mask], p2 = buf[(rdInt + 2) & Mask];

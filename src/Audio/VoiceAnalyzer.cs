@@ -197,7 +197,7 @@ public sealed class VoiceAnalyzer
         // -4 gives -(6) * 0.5 = -3 dB of bass. Math.Round rounds halves to the even number.
         v.BassDb = (float)Math.Round(Math.Max(-6, Math.Min(4, -(a.LowRel - lowTarget) * 0.5)));
         double midResidual = a.LowMidRel - lowMidTarget;
-        v.MidDb = (float)Math.Round(Math.Max(-3, Math.Min(4, (midResidual) * 0.4 + (presTarget - a.PresRel) * 0.2)));
+        v.MidDb = (float)Math.Round(Math.Max(-3, Math.Min(4, -(midResidual) * 0.4 + (presTarget - a.PresRel) * 0.2)));
         v.TrebleDb = (float)Math.Round(Math.Max(-4, Math.Min(5, -(a.AirRel - airTarget) * 0.45)));
         notes.Add($"Cân bằng: trầm {a.LowRel:+0;-0} dB, cao {a.AirRel:+0;-0} dB so với dải trung → Bass {v.BassDb:+0;-0;0}, Mid {v.MidDb:+0;-0;0}, Treble {v.TrebleDb:+0;-0;0} dB.");
 

@@ -73,6 +73,9 @@ public class AudioEngineTests
 
         Assert.Equal(0, e.Underruns);
         Assert.InRange(e.FillMs, 1, 30);
+        // micro chậm một nửa: bộ đệm cạn giữa khối, mỗi lần cạn được đếm và chờ đầy lại
+        for (int b = 0; b < 30; b++) Step(e, Tone(220, 220, 0.2f, ref t, Mic));
+        Assert.True(e.Underruns > 0);
 
         p.MuteMic = true; e.SetParams(p);
         Assert.True(Peak(Run(e, 4, 220, 0.2f, ref t, Mic)) < 1e-3f);   // hết cả đuôi vang

@@ -67,8 +67,10 @@ public class VoiceAnalyzerTests
 
         // giọng nhỏ nhưng đỉnh đã cao: gain chỉ tăng tới khi đỉnh chạm −3 dBFS; quá tải thì nhắc
         notes.Clear();
-        v = VoiceAnalyzer.Suggest(cur, new VoiceAnalysis { VoiceDb = -30, PeakDb = -10, QuietVoiceDb = -40, NoiseDb = -60, ClipCount = 3 }, notes);
+        v = VoiceAnalyzer.Suggest(cur, new VoiceAnalysis { VoiceDb = -30, PeakDb = -10, QuietVoiceDb = -40, NoiseDb = -60, ClipCount = 3,
+                                                           LowMidRel = 5, PresRel = -7 }, notes);
         Assert.Equal(7f, v.MicGainDb);
+        Assert.Equal(-2f, v.MidDb);                         // trung trầm dư 5 dB: cắt Mid
         Assert.Equal(-44f, v.GateDb);
         Assert.Contains(notes, n => n.Contains("quá tải"));
         Assert.DoesNotContain(notes, n => n.Contains("lọc trầm"));  // chưa rõ cao độ
