@@ -1023,9 +1023,9 @@ public partial class MainWindow : Window
 
     /// <summary>
     /// Applies a preset while keeping settings that belong to this machine: the music volume,
-    /// second-mic settings and AvoidDoubleVoice are always kept. For built-in presets the mic gain
-    /// is kept, and so is the master unless the preset sets the output. The output kind is kept
-    /// unless the preset sets it.
+    /// second-mic settings, AvoidDoubleVoice and the emergency mute are always kept. For built-in
+    /// presets the mic gain is kept, and so is the master unless the preset sets the output. The
+    /// output kind is kept unless the preset sets it.
     /// </summary>
     private void ApplyPreset(Preset pr)
     {
@@ -1035,11 +1035,11 @@ public partial class MainWindow : Window
         var kind = P.OutputKind;
         bool m2 = P.Mic2On;
         float m2g = P.Mic2GainDb, m2v = P.Mic2Volume;
-        bool noDouble = P.AvoidDoubleVoice;
+        bool noDouble = P.AvoidDoubleVoice, muteAll = P.MuteAll;
         P = pr.P.Clone();
         P.MusicVolume = music;
         P.Mic2On = m2; P.Mic2GainDb = m2g; P.Mic2Volume = m2v;
-        P.AvoidDoubleVoice = noDouble;
+        P.AvoidDoubleVoice = noDouble; P.MuteAll = muteAll;
         // User presets restore their own mic gain and master, because they were saved on this
         // machine.
         if (pr.BuiltIn)
@@ -1491,7 +1491,7 @@ public partial class MainWindow : Window
                     // A freshly loaded page does not know the current music volume, so it is sent
                     // again on "ready".
                     CallPlayer("vk.setVolume(" + (int)P.MusicVolume + ")");
-                    if (P.MuteMusic) CallPlayer("vk.mute(true)");
+                    if (P.MuteMusic || P.MuteAll) CallPlayer("vk.mute(true)");
                     break;
                 case "ended":
                     NextSong();
@@ -1499,11 +1499,12 @@ public partial class MainWindow : Window
                 case "title":
                     var title = doc.RootElement.GetProperty("title").GetString() ?? "";
                     var id = doc.RootElement.GetProperty("id").GetString() ?? "";
-                    if (current != null && title != "")
+                    // The title is taken for playlists and files, and for videos only when the
+                    // reported id matches the loaded one, so a late title of the previous video is
+                    // dropped.
+                    if (current != null && title != "" && (current.Kind == "list" || current.Id == id || current.Kind == "file"))
                     {
-                        // The title replaces `current`'s title for playlists and files, and for
-                        // videos only when the reported id matches the loaded one.
-                        if (current.Kind == "list" || current.Id == id || current.Kind == "file") current.Title = title;
+                        current.Title = title;
                         // A playlist entry is recorded in history as the single video that played
                         // (kind "yt"), so replaying it from history plays that video, not the
                         // whole list.
@@ -1605,6 +1606,9 @@ public partial class MainWindow : Window
             if (!string.IsNullOrWhiteSpace(title))
             {
                 s.Title = title;
+                // Play and Enqueue keep copies, so the copies with this id in the queue and the
+                // current song take the title too.
+                foreach (var x in queue.Append(current)) if (x != null && x.Id == s.Id) x.Title = title;
                 // Songs are not observable objects, so the bound lists are refreshed by hand after
                 // a title change.
                 LstQueue.Items.Refresh();

@@ -3,7 +3,7 @@
  * 1280x720 window when there is only one screen. Open shows the window, hands the web control to
  * the main window's SetupPlayer, then returns focus to the main window. F11, and Escape while in
  * full screen, toggle full screen here; paging, F2–F5 and Ctrl+Up/Down keys go to the main window.
- * Closing is held back once so the page's status JSON can be read into LastStatus first.
+ * Closing is held back once, when the page is up, so its status JSON can be read into LastStatus first.
  */
 using System;
 using System.Windows;
@@ -50,7 +50,8 @@ public sealed class TvWindow : Window
         };
         Closing += async (s, e) =>
         {
-            if (!gotStatus)
+            // Before the web core exists there is no status to read, and the window closes at once.
+            if (!gotStatus && Web.CoreWebView2 != null)
             {
                 // The status call is async, so this close is cancelled and Close is called again
                 // once it finishes. If the script fails, LastStatus keeps its previous value, "{}"

@@ -38,7 +38,7 @@ public sealed class VuMeter : FrameworkElement
         double db = peak <= 1e-6 ? -60 : 20 * Math.Log10(peak);
         double target = Math.Max(0, Math.Min(1, (db + 60) / 60.0));
         // Tăng nhanh, giảm chậm
-        level = target > level ? target : level - 0.035;
+        level = Math.Max(target, level - 0.035);
         if (level < 0) level = 0;
         // The marker holds for about 30 calls after its last peak, then falls 0.02 per call.
         if (target >= hold) { hold = target; holdTicks = 30; }
