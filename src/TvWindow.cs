@@ -59,14 +59,11 @@ public sealed class TvWindow : Window
                 e.Cancel = true;
                 try
                 {
-                    if (Web.CoreWebView2 != null)
-                    {
-                        string r = await Web.CoreWebView2.ExecuteScriptAsync("vk.status()");
-                        // ExecuteScriptAsync returns the script result JSON-encoded, so a string
-                        // from vk.status() arrives quoted and is unwrapped here. A JSON null
-                        // becomes "{}", and a non-string result throws into the catch.
-                        LastStatus = JsonSerializer.Deserialize<string>(r) ?? "{}";
-                    }
+                    string r = await Web.CoreWebView2.ExecuteScriptAsync("vk.status()");
+                    // ExecuteScriptAsync returns the script result JSON-encoded, so a string
+                    // from vk.status() arrives quoted and is unwrapped here. A JSON null
+                    // becomes "{}", and a non-string result throws into the catch.
+                    LastStatus = JsonSerializer.Deserialize<string>(r) ?? "{}";
                 }
                 catch { }
                 gotStatus = true;

@@ -39,7 +39,6 @@ public sealed class VuMeter : FrameworkElement
         double target = Math.Max(0, Math.Min(1, (db + 60) / 60.0));
         // Tăng nhanh, giảm chậm
         level = Math.Max(target, level - 0.035);
-        if (level < 0) level = 0;
         // The marker holds for about 30 calls after its last peak, then falls 0.02 per call.
         if (target >= hold) { hold = target; holdTicks = 30; }
         else if (--holdTicks < 0) hold = Math.Max(0, hold - 0.02);
