@@ -39,7 +39,7 @@ public sealed class DriftResampler
     public void Write(float[] src, int n)
     {
         long w0 = Interlocked.Read(ref wr);
-        for (int i = 0; i < n; i++) buf[(w0 + i) & (1 << 17) - 1] = src[i];
+        for (int i = 0; i < n; i++) buf[(w0 + i) & Mask] = src[i];
         // The new position is published only after the samples are stored.
         Interlocked.Exchange(ref wr, w0 + n);
     }

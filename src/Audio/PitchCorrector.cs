@@ -47,10 +47,10 @@ namespace VietKaraokePro.Audio
             win = (int)(fs * 0.03f);
             // The cut-off is 0.1·fs, which is 4.8 kHz at 48 kHz, below the 6 kHz Nyquist of the
             // decimated signal.
-            aa1 = new Biquad(Biquad.Kieu.ThongThap, fs / 4 * 0.4, 0.54);
-            aa1.Set(fs / 4 * 0.4, 0.54, 0, fs);
-            aa2 = new Biquad(Biquad.Kieu.ThongThap, fs / 4 * 0.4, 1.31);
-            aa2.Set(fs / 4 * 0.4, 1.31, 0, fs);
+            aa1 = new Biquad(Biquad.Kieu.ThongThap, fs / Dec * 0.4, 0.54);
+            aa1.Set(fs / Dec * 0.4, 0.54, 0, fs);
+            aa2 = new Biquad(Biquad.Kieu.ThongThap, fs / Dec * 0.4, 1.31);
+            aa2.Set(fs / Dec * 0.4, 1.31, 0, fs);
         }
 
         public float Process(float x)
@@ -118,7 +118,7 @@ namespace VietKaraokePro.Audio
         // YIN trên 512 mẫu tại fs/4, ngưỡng 0.15, nhận 70–1000 Hz
         private void Detect()
         {
-            float fn = fs / 4;
+            float fn = fs / Dec;
             int N = frame.Length;
             double energy = 0;
             // dW is the next write slot, so the frame runs from 512 samples back up to the newest
