@@ -11,7 +11,7 @@ using System;
 namespace VietKaraokePro.Audio
 {
     /// <summary>
-    /// PinchPitch = dịch cao độ giọng hát về nốt gần nhất (autotune).
+    /// Pitch = dịch cao độ giọng hát về nốt gần nhất (autotune).
     /// Dò f0 bằng YIN trên tín hiệu giảm mẫu ×4 (nhận 70–1000 Hz), tính tỉ số dịch theo Amount,
     /// làm mượt theo Speed, rồi dịch cao độ bằng hai tap trễ trượt lệch nửa chu kỳ, cửa sổ sin² bù nhau.
     /// DetectedHz: f0 ước lượng; TargetHz: tần số đích.

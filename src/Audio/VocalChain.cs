@@ -52,7 +52,7 @@ namespace VietKaraokePro.Audio
         public bool EqAdvanced { get; set; }
         public float[] Eq10 { get; set; } = new float[10];   // −12..12 dB, 31..16k
         public float Balance { get; set; }                    // −1..1
-        // ── Loại thiết bị đầu ra: 0 Tai nghe, 1 BLA, 2 Loa ──
+        // ── Loại thiết bị đầu ra: 0 Tai nghe, 1 Loa nhỏ, 2 Loa USB ──
         public int OutputKind { get; set; } = 1;
         // ── Màu giọng ──
         public bool EnhancerOn { get; set; }
@@ -64,7 +64,7 @@ namespace VietKaraokePro.Audio
         public bool AvoidDoubleVoice { get; set; } = true;
         public bool DeEsserOn { get; set; } = true;
         public float ReverbWidth { get; set; } = 0.85f;
-        // ── PinchPitch ──
+        // ── Pitch ──
         public bool PitchOn { get; set; }
         public float PitchAmt { get; set; } = 0.6f;
         public float PitchSpeed { get; set; } = 0.5f;
@@ -109,7 +109,7 @@ namespace VietKaraokePro.Audio
             // always index 0..9.
             if (Eq10 == null || Eq10.Length != 10) Eq10 = new float[10];
             for (int i = 0; i < 10; i++) Eq10[i] = C(Eq10[i], -12, 12);
-            // Values 0..4 pass; ApplyBlock treats 3 and 4 like 0 for trancTram and the cut-off,
+            // Values 0..4 pass; ApplyBlock treats 3 and 4 like 0 for tranTram and the cut-off,
             // applies no extra limiter cap to them and leaves anti-feedback allowed.
             if (OutputKind < 0 || OutputKind > 4) OutputKind = 1;
             EnhancerAmt = C(EnhancerAmt, 0, 1);
@@ -244,7 +244,7 @@ namespace VietKaraokePro.Audio
             // cannot mix two parameter sets within one block.
             var pr = p;
             // trần tăng trầm và tần số cắt thấp theo loại thiết bị đầu ra
-            float trancTram = pr.OutputKind == 2 ? 6f : pr.OutputKind == 1 ? 3f : 12f;
+            float tranTram = pr.OutputKind == 2 ? 6f : pr.OutputKind == 1 ? 3f : 12f;
             float cut = pr.OutputKind == 2 ? 100f : pr.OutputKind == 1 ? 130f : 20f;
             // The user high-pass can only be raised: HighPassHz 90 on kind 1 becomes 130 Hz. Q
             // 0.54 and 1.31 are the two sections of a fourth-order Butterworth response.
@@ -253,14 +253,14 @@ namespace VietKaraokePro.Audio
             hpf2.Set(hp, 1.31, 0, fs);
             hum50.Set(50, 8, 0, fs);
             hum100.Set(100, 8, 0, fs);
-            bass.Set(120, 0.7, Math.Min(pr.BassDb, trancTram), fs);
+            bass.Set(120, 0.7, Math.Min(pr.BassDb, tranTram), fs);
             mid.Set(1200, 0.8, pr.MidDb, fs);
             treble.Set(7000, 0.7, pr.TrebleDb, fs);
             for (int i = 0; i < 10; i++)
             {
                 float g = pr.EqAdvanced ? pr.Eq10[i] : 0f;
                 // Bands 0..2 (31, 62 and 125 Hz) share the same boost cap as the bass shelf.
-                if (i <= 2) g = Math.Min(g, trancTram);
+                if (i <= 2) g = Math.Min(g, tranTram);
                 eq[i].Set(EqHz[i], i == 0 || i == 9 ? 0.7 : 1.1, g, fs);
             }
             // GateDb from −80 up to −79 switches the gate off.
@@ -268,7 +268,7 @@ namespace VietKaraokePro.Audio
             Gate.NguongDb = pr.GateDb;
             // Compressor 0..1 -> ngưỡng, tỉ lệ và bù gain
             float c = pr.Compressor;
-            if (pr.OutputKind == 1) c = Math.Max(c, 0.35f); // BLA: nén tối thiểu 0.35
+            if (pr.OutputKind == 1) c = Math.Max(c, 0.35f); // loa nhỏ: nén tối thiểu 0.35
             // Example c = 0.4: NguongDb −16.8, TiLe 3, BuDb 16.8·(1−1/3)·0.45 ≈ 5.04. At c ≤ 0.01,
             // BuDb is 0 and TiLe is forced to 1. On kind 1 the 0.35 floor gives −15.7 and 2.75.
             Comp.NguongDb = -8f - 22f * c;
@@ -286,13 +286,13 @@ namespace VietKaraokePro.Audio
             Rev.ThoiGianS = pr.ReverbTimeS;
             Rev.PreDelayMs = pr.ReverbPreDelayMs;
             Rev.GiamChan = pr.ReverbDamping;
-            // limiter Tai nghe/BLA: ≤ −3 dB; Loa: ≤ −2 dB
-            float tranc = pr.LimiterOn ? pr.LimiterDb : -0.1f;
+            // limiter tai nghe/loa nhỏ: ≤ −3 dB; loa USB: ≤ −2 dB
+            float tran = pr.LimiterOn ? pr.LimiterDb : -0.1f;
             // The default LimiterDb of −1 becomes −3 on kinds 0 and 1 and −2 on kind 2; with
             // LimiterOn false the ceiling starts from −0.1 and is then capped the same way.
-            if (pr.OutputKind == 0 || pr.OutputKind == 1) tranc = Math.Min(tranc, -3f);
-            else if (pr.OutputKind == 2) tranc = Math.Min(tranc, -2f);
-            Lim.TranDb = limRec.TranDb = tranc;
+            if (pr.OutputKind == 0 || pr.OutputKind == 1) tran = Math.Min(tran, -3f);
+            else if (pr.OutputKind == 2) tran = Math.Min(tran, -2f);
+            Lim.TranDb = limRec.TranDb = tran;
             // anti-feedback: không áp trên Tai nghe (OutputKind 0)
             Afb.Bat = pr.AntiFeedback && pr.OutputKind != 0;
             // A target of 0 removes the dry path, leaving only the echo and reverb returns in the
@@ -339,18 +339,18 @@ namespace VietKaraokePro.Audio
             v *= vol; // ×mic volume trước echo/reverb
 
             // wet
-            float We = Echo.Process(v);
+            float wet = Echo.Process(v);
             // The echo output also feeds the reverb at 0.35, so repeats get reverberated; only the
             // reverb returns differ between the left and right channels.
-            Rev.Process(v + We * 0.35f, out float rL, out float rR);
+            Rev.Process(v + wet * 0.35f, out float rL, out float rR);
 
             float ge = sEcho.Next(), gr = sRev.Next();
             float dry = v * sDry.Next();
-            float outL = dry + We * ge + rL * gr;
-            float outR = dry + We * ge + rR * gr;
+            float outL = dry + wet * ge + rL * gr;
+            float outR = dry + wet * ge + rR * gr;
             // bản thu luôn giữ nhánh khô đủ mức, kể cả khi tránh trùng giọng
-            recL = v + We * ge + rL * gr;
-            recR = v + We * ge + rR * gr;
+            recL = v + wet * ge + rL * gr;
+            recR = v + wet * ge + rR * gr;
 
             // PeakVocal is taken after mic volume and before the effects are added.
             float a2 = Math.Abs(v); if (a2 > PeakVocal) PeakVocal = a2;
