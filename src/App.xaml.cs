@@ -67,8 +67,7 @@ namespace VietKaraokePro
             {
                 Log("LOI: " + x.Exception);
                 x.Handled = true;
-                if (!TestMode) { MessageBox.Show("Có lỗi: " + x.Exception.Message + "\nPhần mềm vẫn tiếp tục chạy.", "VIET KARAOKE PRO");
-                x.Handled = true; }
+                if (!TestMode) MessageBox.Show("Có lỗi: " + x.Exception.Message + "\nPhần mềm vẫn tiếp tục chạy.", "VIET KARAOKE PRO");
             };
             base.OnStartup(e);
             // chế độ kiểm tra:

@@ -1798,8 +1798,7 @@ public partial class MainWindow : Window
         // stopped.
         tv.Closed += async (_, _) =>
         {
-            var savedStatus = "{}";
-            try { savedStatus = tv?.LastStatus ?? "{}"; } catch { /* ignore */ }
+            var savedStatus = tv?.LastStatus ?? "{}";
             tv = null;
             TvDangPhat.Visibility = Visibility.Collapsed;
             Web.Visibility = Visibility.Visible;

@@ -7,8 +7,6 @@
  * bands and estimates pitch by autocorrelation. Suggest maps those measurements to clamped effect
  * settings and adds one readable note per decision.
  */
-using System.Windows;
-
 namespace VietKaraokePro.Audio;
 
 /// <summary>Phân tích giọng 10–30 giây: mức, ồn, cao độ, âm sắc + đề xuất tham số.</summary>
@@ -196,8 +194,7 @@ public sealed class VoiceAnalyzer
         // Each EQ band corrects part of the gap to its target. For example, LowRel +2 with target
         // -4 gives -(6) * 0.5 = -3 dB of bass. Math.Round rounds halves to the even number.
         v.BassDb = (float)Math.Round(Math.Max(-6, Math.Min(4, -(a.LowRel - lowTarget) * 0.5)));
-        double midResidual = a.LowMidRel - lowMidTarget;
-        v.MidDb = (float)Math.Round(Math.Max(-3, Math.Min(4, -(midResidual) * 0.4 + (presTarget - a.PresRel) * 0.2)));
+        v.MidDb = (float)Math.Round(Math.Max(-3, Math.Min(4, -(a.LowMidRel - lowMidTarget) * 0.4 + (presTarget - a.PresRel) * 0.2)));
         v.TrebleDb = (float)Math.Round(Math.Max(-4, Math.Min(5, -(a.AirRel - airTarget) * 0.45)));
         notes.Add($"Cân bằng: trầm {a.LowRel:+0;-0} dB, cao {a.AirRel:+0;-0} dB so với dải trung → Bass {v.BassDb:+0;-0;0}, Mid {v.MidDb:+0;-0;0}, Treble {v.TrebleDb:+0;-0;0} dB.");
 
