@@ -187,7 +187,7 @@ public partial class MainWindow : Window
     private static readonly string[] KindNames =
         ["Tai nghe có dây", "Loa máy tính nhỏ", "Loa USB", "Loa ngoài có khuếch đại", "TV qua HDMI"];
 
-    // Định nghĩa fader: tên thuộc tính, nhãn TV Việt, min, max, fmt
+    // Định nghĩa fader: tên thuộc tính, mã, nhãn tiếng Việt, min, max, fmt
     private record FSpec(string Prop, string Code, string Viet, double Min, double Max, string Fmt);
     /// <summary>
     /// Fmt is a composite format applied to the slider value. "{0:P0}" turns 0.85 into "85%", and
@@ -647,7 +647,7 @@ public partial class MainWindow : Window
     /// </summary>
     private List<Preset> AllPresets() => [.. Presets.BuiltIn, .. st.UserPresets];
 
-    // Fader dọc: code nhỏ màu vàng, slider xoay đứng, label, chú thích TV
+    // Fader dọc: code nhỏ màu vàng, slider xoay đứng, label, chú thích tiếng Việt
     private FrameworkElement MakeFader(string code, string viet, double min, double max, string fmt, string key, Action<double> set)
     {
         // Builds one vertical fader with four rows: the code, the slider, the value label and the
@@ -822,7 +822,7 @@ public partial class MainWindow : Window
             P.Mic2On = ChkMic2.IsChecked == true;
             CbIn2.IsEnabled = P.Mic2On;
             // If no second mic was chosen, the first input that is not the current capture and
-            // whose name lacks " AI " and the other excluded word is picked. If there is none,
+            // whose name lacks " AI " and "Iriun" is picked. If there is none,
             // Mic2Id stays null.
             if (P.Mic2On && string.IsNullOrEmpty(st.Mic2Id))
                 st.Mic2Id = eng.Inputs().FirstOrDefault(x => x.Id != eng.CaptureId
@@ -1849,7 +1849,7 @@ public partial class MainWindow : Window
     /// </summary>
     public void OnTvKey(Key k) => HandleKey(k, Keyboard.Modifiers);
 
-    // Chế độ --test: chụp ảnh cửa sổ + ghi trạng thái ra tệp, rồi đóng
+    // Chế độ --chup: chụp ảnh cửa sổ + ghi trạng thái ra tệp, rồi đóng
     private async Task TestShot()
     {
         // Writes a screenshot and a status text file for test runs, then always closes the window,

@@ -196,7 +196,7 @@ public static class Presets
     public static Audio.VocalParams Get(string name)
         => (BuiltIn.FirstOrDefault(x => x.Name == name) ?? BuiltIn[0]).P;
 
-    // Các mức vang theo yêu cầu
+    // Các mức vang
     public static readonly (string Name, float Echo, float EchoMs, float EchoFb, float Rev, float RevTime, float RevPre, float Damp)[] Vang = new[]
     {
         ("Vang ít",    0.12f, 200f, .2f,  .15f, 1.2f, 15f, .55f),
