@@ -346,11 +346,12 @@ namespace VietKaraokePro.Audio
 
             float ge = sEcho.Next(), gr = sRev.Next();
             float dry = v * sDry.Next();
-            float outL = dry + wet * ge + rL * gr;
-            float outR = dry + wet * ge + rR * gr;
+            float fxL = wet * ge + rL * gr, fxR = wet * ge + rR * gr;
+            float outL = dry + fxL;
+            float outR = dry + fxR;
             // bản thu luôn giữ nhánh khô đủ mức, kể cả khi tránh trùng giọng
-            recL = v + wet * ge + rL * gr;
-            recR = v + wet * ge + rR * gr;
+            recL = v + fxL;
+            recR = v + fxR;
 
             // PeakVocal is taken after mic volume and before the effects are added.
             float a2 = Math.Abs(v); if (a2 > PeakVocal) PeakVocal = a2;
